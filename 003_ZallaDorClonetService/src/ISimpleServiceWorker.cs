@@ -1,0 +1,9 @@
+using NLog;
+
+namespace ZallaDor.ClonetService {
+	interface ISimpleServiceWorker {
+		void Init();
+		void Run();
+		void Cleanup();
+	}
+}
