@@ -38,7 +38,7 @@ namespace ZallaDor.ClonetLib
 		static Helper()
 		{
 			m_appname = Assembly.GetExecutingAssembly().GetName().CodeBase;
-			m_appdir = Backslash.EnsureRight(Path.GetDirectoryName(m_appname));
+			m_appdir = Backslash.EnsureRight(Path.GetDirectoryName(new Uri(m_appname).LocalPath));
 			m_appdir = m_appdir.Replace(@"file:\", "");
 		}
 		

@@ -1,5 +1,6 @@
 using Owin;
 using System.Web.Http;
+using ZallaDor.ClonetService.WebApi;
 
 namespace ZallaDor.ClonetService
 {
@@ -27,6 +28,8 @@ namespace ZallaDor.ClonetService
                 routeTemplate: "api/{action}/{id}",
                 defaults: new { id = RouteParameter.Optional, action = RouteParameter.Optional, controller = "Clonet" }
             );
+
+            config.Filters.Add(new AllowCrossSiteJsonAttribute());
 
             appBuilder.UseWebApi(config);
         }

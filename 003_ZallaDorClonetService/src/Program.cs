@@ -1,0 +1,9 @@
+using System.ServiceProcess;
+
+namespace ZallaDor.ClonetService {
+	static class Program {
+		static void Main() {
+			ServiceBase.Run(new SimpleService(new ClonetWorker()));
+		}
+	}
+}
