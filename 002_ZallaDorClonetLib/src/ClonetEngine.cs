@@ -1446,6 +1446,24 @@ namespace ZallaDor.ClonetLib
         }
 
         /// <summary>
+        /// GetResponse throws a WebException for an error status such as 406; its response is
+        /// returned instead, so the callers can read the error answer.
+        /// </summary>
+        private static HttpWebResponse GetResponse(HttpWebRequest webReq)
+        {
+            try
+            {
+                return (HttpWebResponse)webReq.GetResponse();
+            }
+            catch (WebException ex)
+            {
+                if (ex.Response == null)
+                    throw;
+                return (HttpWebResponse)ex.Response;
+            }
+        }
+
+        /// <summary>
         /// Posts the XML list of received names so the server can mark them as delivered. The
         /// password and names are put into the XML without escaping. Returns the HTTP status for
         /// 200 or 204, 1 for any other status, and the initial 0 when GetResponse throws.
@@ -1506,7 +1524,7 @@ namespace ZallaDor.ClonetLib
             strm.Close();
             try
             {
-                webResp = (HttpWebResponse)webReq.GetResponse();
+                webResp = GetResponse(webReq);
                 Status = (int)webResp.StatusCode;
                 switch (Status)
                 {
@@ -1704,7 +1722,7 @@ namespace ZallaDor.ClonetLib
             webResp = null;
             try
             {
-                webResp = (HttpWebResponse)webReq.GetResponse();
+                webResp = GetResponse(webReq);
                 StatusCode = (int)webResp.StatusCode;
                 if (StatusCode != 202)
                 {
@@ -1795,7 +1813,7 @@ namespace ZallaDor.ClonetLib
             webResp = null;
             try
             {
-                webResp = (HttpWebResponse)webReq.GetResponse();
+                webResp = GetResponse(webReq);
                 StatusCode = (int)webResp.StatusCode;
                 strm = webResp.GetResponseStream();
 

@@ -103,8 +103,7 @@ namespace ZallaDor.ClonetLib
 			for (i = 0; i < count; i++)
 			{
 				DirMap map = new DirMap(data);
-				if (Directory.Exists(map.m_LocalDir))
-					m_CuDirMap.Add(map);
+				m_CuDirMap.Add(map);
 			}
 			
 			m_BiDirMap.Clear();
@@ -112,8 +111,7 @@ namespace ZallaDor.ClonetLib
 			for (i = 0; i < count; i++)
 			{
 				DirMap map = new DirMap(data);
-				if (Directory.Exists(map.m_LocalDir))
-					m_BiDirMap.Add(map);
+				m_BiDirMap.Add(map);
 			}
 		}
 		
