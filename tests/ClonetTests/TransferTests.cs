@@ -1,0 +1,76 @@
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace ClonetTests {
+	public class TransferTests {
+		private static string Text(ServiceRun run, params string[] path) {
+			return File.ReadAllText(Path.Combine(run.Root, Path.Combine(path)));
+		}
+
+		[Fact]
+		public void TransferSendsReceivesTakesNewConfigurationAndRecordsHistory() {
+			// Server A is down, server B is the CloPort stand-in.
+			using (ServiceRun run = new ServiceRun(c => c["a"]["port"] = ServiceRun.FreePort().ToString(), "", true)) {
+				int before = (int)run.Post("api/GetTransmissionsPage", new { PageIndex = 0, ItemsPerPage = 1 })["totalDataCount"];
+				run.Put("prenos/out/data", "A1.TXT", "first");
+				run.Put("prenos/out/data", "A2.TXT", "second");
+				run.Put("prenos/ncts/Out", "N1.XML", "<ncts/>");
+				run.Put("store/from_van", "R1.TXT", "incoming");
+				run.Put("store/from_van", "R1.E01", "receipt");
+				run.Put("store/from_van", "M1.MSG", "van message");
+				run.Put("store/from_van", "WARNING.@@@", "warning text");
+				JObject rejected = (JObject)run.Cloport.DeepClone();
+				rejected["password"] = "wrong";
+				ServiceRun.WriteServerConfig(rejected, Path.Combine(run.Store, "from_van", "CP_CLI.IN3"));
+
+				run.Post("api/Transfer");
+				Assert.Contains("TestHTTPSConnection", run.MonthlyLog());
+				Assert.Equal("first", Text(run, "store", "to_van", "A1.TXT"));
+				Assert.Equal("second", Text(run, "store", "to_van", "A2.TXT"));
+				Assert.Equal("<ncts/>", Text(run, "store", "ncts", "sent", "N1.XML"));
+				Assert.Empty(Directory.GetFiles(Path.Combine(run.Prenos, "out", "data")));
+				Assert.Empty(Directory.GetFiles(Path.Combine(run.Prenos, "ncts", "Out")));
+				Assert.Equal("first", Text(run, "prenos", "backup", "data", "A1.TXT"));
+				Assert.Equal("incoming", Text(run, "prenos", "in", "data", "R1.TXT"));
+				Assert.Equal("receipt", Text(run, "prenos", "delivery", "data", "R1.E01"));
+				Assert.Equal("van message", File.ReadAllText(Directory.GetFiles(Path.Combine(run.Prenos, "message"), "MSG*").Single()));
+				Assert.Equal("warning text", File.ReadAllText(Path.Combine(run.Bin, "cloport.ini")));
+				Assert.True(File.Exists(Path.Combine(run.Bin, "cp_cli.in3")));
+				Assert.Equal(new[] { "WARNING.@@@" }, Directory.GetFiles(Path.Combine(run.Store, "from_van")).Select(Path.GetFileName));
+
+				// The received CP_CLI.IN3 is the server configuration now, and the server refuses its password.
+				run.Put("prenos/out/data", "A3.TXT", "third");
+				run.Post("api/Transfer");
+				Assert.Contains("CloPort: odmitnuto prihlaseni uzivatele", run.MonthlyLog());
+				Assert.Contains("Chyba odeslani: Chybne jmeno nebo heslo uzivatele", run.MonthlyLog());
+				Assert.True(File.Exists(Path.Combine(run.Prenos, "out", "data", "A3.TXT")));
+
+				JToken page0 = run.Post("api/GetTransmissionsPage", new { PageIndex = 0, ItemsPerPage = 1 });
+				JToken page1 = run.Post("api/GetTransmissionsPage", new { PageIndex = 1, ItemsPerPage = 1 });
+				Assert.Equal(before + 2, (int)page0["totalDataCount"]);
+				JToken failed = page0["transmissionPage"].Single();
+				Assert.Equal("Chybne jmeno nebo heslo uzivatele", (string)failed["sentFilesErrors"].Single()["errorDescription"]);
+				Assert.Equal(0, (int)failed["sentFilesCount"]);
+				JToken good = page1["transmissionPage"].Single();
+				Assert.Equal(new[] { "A1.TXT", "A2.TXT", "N1.XML" }, good["sentFiles"].Select(m => (string)m["fileName"]).OrderBy(m => m));
+				Assert.Equal(new[] { "R1.E01", "R1.TXT" }, good["receivedFiles"].Select(m => (string)m["fileName"]).OrderBy(m => m));
+				Assert.Equal(0, (int)good["sentFilesErrorsCount"] + (int)good["receivedFilesErrorsCount"]);
+				Assert.True((long)good["endTime"] >= (long)good["startTime"]);
+				Assert.Equal((long)failed["startTime"], (long)run.Get("api/GetServiceState")["lastTransmission"]["startTime"]);
+			}
+		}
+
+		[Fact]
+		public void RefusedReceiveIsRecordedAsReceivedFileError() {
+			using (ServiceRun run = new ServiceRun(c => c["password"] = "wrong", "", true)) {
+				run.Post("api/Transfer");
+				JToken last = run.Get("api/GetServiceState")["lastTransmission"];
+				Assert.Equal("Chybne jmeno nebo heslo uzivatele", (string)last["receivedFilesErrors"].Single()["errorDescription"]);
+				Assert.Equal(0, (int)last["sentFilesErrorsCount"]);
+				Assert.Contains("Chyba prijmu: Chybne jmeno nebo heslo uzivatele", run.MonthlyLog());
+			}
+		}
+	}
+}
