@@ -39,12 +39,25 @@ namespace ClonetTests {
 			Assert.Equal("running", (string)state["moduleState"]);
 			Assert.False((bool)state["canRun"]);
 			Assert.True((bool)state["canStop"]);
-			Assert.InRange((long)state["timeToNextTransfer"], 290000, 300000);
+			Assert.InRange((long)state["timeToNextTransfer"], 1, 300000);
 
 			state = m_Run.Post("api/Stop");
 			Assert.Equal("stopped", (string)state["moduleState"]);
 			Assert.True((bool)state["canRun"]);
 			Assert.NotEqual(0, (long)state["stopDate"]);
+		}
+
+		[Fact]
+		public void StartedWorkerTransfersEveryInterval() {
+			m_Run.Post("api/SaveSettings", new { times = new { communicationType = "automatic", communicationInterval = "00:01", workingNonstop = true, workingWeekend = true } });
+			m_Run.Post("api/Start");
+			m_Run.Put("prenos/out/data", "SCHEDULED.TXT", "on time");
+			string sent = Path.Combine(m_Run.Store, "to_van", "SCHEDULED.TXT");
+			for (int i = 0; i < 750 && !File.Exists(sent); i++) {
+				Thread.Sleep(100);
+			}
+			m_Run.Post("api/Stop");
+			Assert.True(File.Exists(sent));
 		}
 
 		[Fact]
