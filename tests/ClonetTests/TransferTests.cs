@@ -11,8 +11,11 @@ namespace ClonetTests {
 
 		[Fact]
 		public void TransferSendsReceivesTakesNewConfigurationAndRecordsHistory() {
-			// Server A is down, server B is the CloPort stand-in.
-			using (ServiceRun run = new ServiceRun(c => c["a"]["port"] = ServiceRun.FreePort().ToString(), "", true)) {
+			// Server A is down, server B is the CloPort stand-in; cp_cli.in1 mails the receive, error and VAN message notices.
+			using (MailServer mail = new MailServer())
+			using (ServiceRun run = new ServiceRun(c => c["a"]["port"] = ServiceRun.FreePort().ToString(),
+				"<mail_start>1</mail_start>\n<mail_profile>127.0.0.1;" + mail.Port + ";clonet@example.com;clonet;0;</mail_profile>\n" +
+				"<mail_send>ops@example.com,-,X,X,X</mail_send>", true)) {
 				int before = (int)run.Post("api/GetTransmissionsPage", new { PageIndex = 0, ItemsPerPage = 1 })["totalDataCount"];
 				run.Put("prenos/out/data", "A1.TXT", "first");
 				run.Put("prenos/out/data", "A2.TXT", "second");
@@ -39,6 +42,8 @@ namespace ClonetTests {
 				Assert.Equal("warning text", File.ReadAllText(Path.Combine(run.Bin, "cloport.ini")));
 				Assert.True(File.Exists(Path.Combine(run.Bin, "cp_cli.in3")));
 				Assert.Equal(new[] { "WARNING.@@@" }, Directory.GetFiles(Path.Combine(run.Store, "from_van")).Select(Path.GetFileName));
+				Assert.Equal(new[] { "MSG", "Prijate soubory.txt", "Upozorneni.txt" }, mail.Messages()
+					.Select(m => new[] { "Prijate soubory.txt", "Upozorneni.txt", "MSG" }.First(m.Contains)).OrderBy(m => m));
 
 				// The received CP_CLI.IN3 is the server configuration now, and the server refuses its password.
 				run.Put("prenos/out/data", "A3.TXT", "third");
@@ -46,6 +51,7 @@ namespace ClonetTests {
 				Assert.Contains("CloPort: odmitnuto prihlaseni uzivatele", run.MonthlyLog());
 				Assert.Contains("Chyba odeslani: Chybne jmeno nebo heslo uzivatele", run.MonthlyLog());
 				Assert.True(File.Exists(Path.Combine(run.Prenos, "out", "data", "A3.TXT")));
+				Assert.Contains(mail.Messages(), m => m.Contains("Chybne jmeno nebo heslo uzivatele"));
 
 				JToken page0 = run.Post("api/GetTransmissionsPage", new { PageIndex = 0, ItemsPerPage = 1 });
 				JToken page1 = run.Post("api/GetTransmissionsPage", new { PageIndex = 1, ItemsPerPage = 1 });
