@@ -150,9 +150,6 @@ namespace ZallaDor.ClonetService {
 			}
 			ServerConfig = data;
 			ApplySettings();
-			if (ServerConfig.Communication.AutoStart && !m_TransfersOn) {
-				StartTransfers();
-			}
 		}
 
 		public void SendTestEmail(string address) {
