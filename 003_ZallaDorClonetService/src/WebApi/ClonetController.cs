@@ -52,8 +52,8 @@ namespace ZallaDor.ClonetService.WebApi
         private HttpResponseMessage GetResource(string resourcePath)
         {
 
-            string fullResourcePath = Path.Combine(ApplicationFilePath, "WebApi");
-            fullResourcePath = Path.Combine(fullResourcePath, resourcePath).Replace("/", "\\");
+            string webApiPath = Path.GetFullPath(Path.Combine(ApplicationFilePath, "WebApi"));
+            string fullResourcePath = Path.GetFullPath(Path.Combine(webApiPath, resourcePath.Replace("\\", "/")));
 
             HttpResponseMessage responseMessage = new HttpResponseMessage(HttpStatusCode.NotFound);
 
@@ -103,7 +103,8 @@ namespace ZallaDor.ClonetService.WebApi
                         return responseMessage;
                 }
 
-                if (File.Exists(fullResourcePath))
+                // Only files inside the WebApi folder are sent.
+                if (fullResourcePath.StartsWith(webApiPath + Path.DirectorySeparatorChar) && File.Exists(fullResourcePath))
                 {
                     byte[] fileData = File.ReadAllBytes(fullResourcePath);
                     responseMessage.StatusCode = HttpStatusCode.OK;
@@ -171,7 +172,7 @@ namespace ZallaDor.ClonetService.WebApi
 
             var jsonSettings = new JsonSerializerSettings();
             jsonSettings.ContractResolver = new CamelCasePropertyNamesContractResolver();
-            string serviceStateString = JsonConvert.SerializeObject(serviceState, serviceState.GetType(), jsonSettings);
+            string serviceStateString = JsonConvert.SerializeObject(serviceState, typeof(CommunicationModule), jsonSettings);
 
             return Ok(serviceStateString);
         }
@@ -196,17 +197,22 @@ namespace ZallaDor.ClonetService.WebApi
 
             var jsonSettings = new JsonSerializerSettings();
             jsonSettings.ContractResolver = new CamelCasePropertyNamesContractResolver();
-            string serviceStateString = JsonConvert.SerializeObject(serviceConfig, serviceConfig.GetType(), jsonSettings);
+            string serviceStateString = JsonConvert.SerializeObject(serviceConfig, typeof(SettingsData), jsonSettings);
 
             return Ok(serviceStateString);
         }
 
         /// <summary>
-        /// Uloží data nastavení modulu Clonet v aplikaci ClonetConsole
+        /// Uloží data nastavení modulu Clonet v aplikaci ClonetConsole; jen na žádost z tohoto počítače,
+        /// neboť nastavení určuje programy spouštěné před a po přenosu
         /// </summary>
         [HttpPost]
         public System.Web.Http.Results.JsonResult<JsonResponseData> SaveSettings([FromBody] SettingsData data)
         {
+            if (!Request.IsLocal())
+            {
+                throw new HttpResponseException(HttpStatusCode.Forbidden);
+            }
             JsonResponseData responseData = new JsonResponseData();
             responseData.Success = true;
             responseData.ResponseMessage = "Success";
@@ -260,11 +266,15 @@ namespace ZallaDor.ClonetService.WebApi
         }
 
         /// <summary>
-        /// Spustí zadanou aplikaci
+        /// Spustí zadanou aplikaci; jen na žádost z tohoto počítače
         /// </summary>
         [HttpPost]
         public IHttpActionResult ExecuteApplication([FromBody] RequestData data)
         {
+            if (!Request.IsLocal())
+            {
+                throw new HttpResponseException(HttpStatusCode.Forbidden);
+            }
             JsonResponseData responseData = new JsonResponseData();
             responseData.Success = File.Exists(data.FilePath);
 
@@ -329,10 +339,10 @@ namespace ZallaDor.ClonetService.WebApi
                                 driveRoot.Children = ClonetWorker.GetDirectoryContent(driveRoot.Path, data.FoldersOnly.Value, false, 0);
                             }
                         }
-                        catch
+                        catch (Exception ex)
                         {
                             responseData.ResponseData = ClonetWorker.GetDrivesData(data.FoldersOnly.Value);
-                            ClonetWorker._Logger.Trace(responseData.ResponseMessage);
+                            ClonetWorker._Logger.Trace(ex.ToString());
                         }
                     }
                     else
