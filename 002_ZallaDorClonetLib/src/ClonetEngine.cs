@@ -550,14 +550,16 @@ namespace ZallaDor.ClonetLib
             catch (Exception ex)
             {
                 WriteToSystemLog("Chyba - TimeProc2: " + ex.ToString());
+                m_FTPState = CONNState.ENotConnected;
+                CalcNextTimeEvent(0);
             }
         }
 
         /// <summary>
         /// Checks every second whether the earliest armed time has passed and, if so, starts a
         /// timed transfer. The timer is disarmed before the transfer, so one expiry triggers only
-        /// one transfer. The transfer runs on the timer thread, and ticks during a long transfer
-        /// can overlap it.
+        /// one transfer. The transfer runs on the timer thread, and ticks while a transfer is in
+        /// progress are skipped.
         /// </summary>
         private void TimerProc1(object state)
         {
@@ -572,6 +574,10 @@ namespace ZallaDor.ClonetLib
                 actTime = new DateTime(1999, 1, 1);
                 nowTime = DateTime.Now;
 
+                if (m_FTPState != CONNState.ENotConnected)
+                {
+                    return;
+                }
                 // Check time
                 if (!m_AutoTimeActive && !m_BiTimeActive)
                 {
@@ -633,6 +639,7 @@ namespace ZallaDor.ClonetLib
             catch (Exception ex)
             {
                 WriteToSystemLog("Chyba - TimeProc2: " + ex.ToString());
+                CalcNextTimeEvent(0);
             }
         }
 
@@ -1058,7 +1065,7 @@ namespace ZallaDor.ClonetLib
         }
 
         /// <summary>
-        /// Writes one received line to the open file. Returns 0 for an empty line, which is
+        /// Writes one received line to the open file. Returns 0 for an empty Base64 line, which is
         /// skipped, and 1 when Base64 decoding fails, which drops the line. Every caller ignores
         /// the return value.
         /// </summary>
@@ -1069,7 +1076,7 @@ namespace ZallaDor.ClonetLib
             byte[] buffer;
 
             len = aData.Length;
-            if (len == 0)
+            if (len == 0 && (m_ConfigData.m_HTTPS.Base64 == "1" || forcebase64 == 1))
             {
                 return 0;
             }
@@ -1309,9 +1316,8 @@ namespace ZallaDor.ClonetLib
                 switch (STAT)
                 {
                 case -1:    // Wait for boundary string
-                    // Substring throws when the line is shorter than the boundary, and the caller
-                    // catches that as a failed receive.
-                    if (strt.Substring(0, boundarystr.Length) == boundarystr)
+                case 0:     // Skip the rest of a part whose headers differ, up to the next boundary
+                    if (strt.StartsWith(boundarystr, StringComparison.Ordinal))
                     {
                         STAT = 1;
                     }
@@ -1335,7 +1341,7 @@ namespace ZallaDor.ClonetLib
                         // 43-character prefix ends with the opening quote, and Substring(43,
                         // Length - 44) drops the closing quote. For example, 'filename="A.TXT"'
                         // yields A.TXT.
-                        if (strt.Substring(0, 43) != "Content-Disposition: attachment; filename=\"")
+                        if (!strt.StartsWith("Content-Disposition: attachment; filename=\"", StringComparison.Ordinal))
                         {
                             STAT = 0;   // Try next file
                         }
@@ -1349,7 +1355,7 @@ namespace ZallaDor.ClonetLib
                     {
                         // An empty path (the NCTS receives) means the filename is unquoted, so
                         // everything after the 42-character prefix is the name.
-                        if (strt.Substring(0, 42) != "Content-Disposition: attachment; filename=")
+                        if (!strt.StartsWith("Content-Disposition: attachment; filename=", StringComparison.Ordinal))
                         {
                             STAT = 0;   // Try next file
                         }
@@ -1381,8 +1387,7 @@ namespace ZallaDor.ClonetLib
                     {
                         STAT++;
                         // State 5 runs even when the file could not be opened, so the data lines
-                        // are still consumed. Writes to a closed or missing stream then throw, and
-                        // the whole receive is aborted.
+                        // are still consumed; they are skipped, and the file is not confirmed.
                         if (OpenReceivedFile(filename) == 0)
                         {
                             fileIsOpen = false;
@@ -1395,6 +1400,10 @@ namespace ZallaDor.ClonetLib
                     break;
 
                 case 5: // Read data until "<boundary>--"
+                    if (!fileIsOpen && !strt.StartsWith(boundarystr, StringComparison.Ordinal))
+                    {
+                        break;
+                    }
                     // A line shorter than the boundary can never be a boundary, so it is treated
                     // as data without the Substring check, which would throw.
                     if (strt.Length < boundarystr.Length)
@@ -1841,12 +1850,11 @@ namespace ZallaDor.ClonetLib
                         {
                             int ind;
                             // For an unquoted boundary, the value stops at the next ';'. With no
-                            // ';', the fallback boundary is used rather than the rest of the
-                            // header.
+                            // ';', it is the rest of the header.
                             ind = contenttype.IndexOf(';', 26);
                             if (ind == -1)
                             {
-                                boundary = "unique_boundary";
+                                boundary = contenttype.Substring(26);
                             }
                             else
                             {
@@ -1892,6 +1900,10 @@ namespace ZallaDor.ClonetLib
             catch
             {
                 StatusCode = 1;    // There is no support for 202 and was thrown exception
+                if (m_ReceivedFile != null)
+                {
+                    m_ReceivedFile.Close();
+                }
             }
             finally
             {
@@ -2117,14 +2129,14 @@ namespace ZallaDor.ClonetLib
         }
 
         /// <summary>
-        /// File.Copy does not overwrite, so a backup with the same name already present makes this
-        /// return false. That result is ignored and the backup is still logged.
+        /// A backup with the same name already present is overwritten by the newly sent file. A
+        /// failed copy returns false; that result is ignored and the backup is still logged.
         /// </summary>
         private bool CopyLocalFile()
         {
             try
             {
-                File.Copy(m_SourceFile, m_TargetFile);
+                File.Copy(m_SourceFile, m_TargetFile, true);
                 return true;
             }
             catch

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -205,6 +206,63 @@ namespace ClonetTests {
 				dir = Path.GetDirectoryName(dir.TrimEnd('/'));
 			}
 			return dir;
+		}
+	}
+
+	/// <summary>
+	/// A CloPort server for answers that the stand-in never gives: each request is answered on its own thread by
+	/// a function of its script and body (null: test.htm 200, uploads 202, downloads 204, confirms 200).
+	/// It keeps every request as "script\nbody" and the most requests it had in hand at once.
+	/// </summary>
+	public class ScriptedServer : IDisposable {
+		public readonly int Port = ServiceRun.FreePort();
+		public readonly ConcurrentQueue<string> Requests = new ConcurrentQueue<string>();
+		public int MaxConcurrent;
+		private int m_Concurrent;
+		private readonly HttpListener m_Listener = new HttpListener();
+		private readonly Func<string, string, string[]> m_Answer;
+
+		/// <param name="answer">status, content type and body for a script and request body, or null</param>
+		public ScriptedServer(Func<string, string, string[]> answer) {
+			m_Answer = answer;
+			m_Listener.Prefixes.Add(String.Format("http://127.0.0.1:{0}/", Port));
+			m_Listener.Start();
+			new Thread(() => {
+				try {
+					while (true) {
+						HttpListenerContext context = m_Listener.GetContext();
+						ThreadPool.QueueUserWorkItem(_ => Answer(context));
+					}
+				} catch (Exception) {
+					// closed by Dispose
+				}
+			}) { IsBackground = true }.Start();
+		}
+
+		private void Answer(HttpListenerContext context) {
+			int concurrent = Interlocked.Increment(ref m_Concurrent);
+			lock (Requests) {
+				MaxConcurrent = Math.Max(MaxConcurrent, concurrent);
+			}
+			string script = context.Request.Url.AbsolutePath.Trim('/');
+			string body = new StreamReader(context.Request.InputStream).ReadToEnd();
+			Requests.Enqueue(script + "\n" + body);
+			string[] answer = m_Answer(script, body) ?? new[] {
+				script == "test.htm" || script.EndsWith("confirm.cgi") ? "200" : script.EndsWith("receive.cgi") ? "202" : "204", "text/plain", "" };
+			Interlocked.Decrement(ref m_Concurrent);
+			byte[] data = Encoding.UTF8.GetBytes(answer[2]);
+			context.Response.StatusCode = int.Parse(answer[0]);
+			context.Response.ContentType = answer[1];
+			try {
+				context.Response.OutputStream.Write(data, 0, data.Length);
+				context.Response.Close();
+			} catch (Exception) {
+				// the client went away
+			}
+		}
+
+		public void Dispose() {
+			m_Listener.Close();
 		}
 	}
 

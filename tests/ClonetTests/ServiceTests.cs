@@ -50,5 +50,31 @@ namespace ClonetTests {
 				Assert.True(File.Exists(sent));
 			}
 		}
+
+		[Fact]
+		public void EngineTimerWaitsForRunningTransfer() {
+			// Every connection test takes 4 s; after a transfer that sent, the Bi timer (1 s) and the auto timer (2 s) are armed.
+			string in1 = "<use_manual>0</use_manual>\n<auto_time>00:00:02</auto_time>\n<bi_time>00:00:01</bi_time>\n<send_empty>0</send_empty>\n" +
+				"<run_time_start>00:00:00</run_time_start>\n<run_time_end>23:59:59</run_time_end>\n<weekend_stop>0</weekend_stop>";
+			using (ScriptedServer server = new ScriptedServer((script, body) => {
+				if (script == "test.htm") {
+					Thread.Sleep(4000);
+				}
+				return null;
+			}))
+			using (ServiceRun run = new ServiceRun(c => c["a"]["port"] = c["b"]["port"] = server.Port.ToString(), in1, false)) {
+				run.Put("prenos/out/data", "F1.TXT", "first");
+				run.Start();
+				for (int i = 0; i < 200 && !server.Requests.Any(m => m.Contains("F1.TXT")); i++) {
+					Thread.Sleep(100);
+				}
+				run.Put("prenos/out/data", "F2.TXT", "second");
+				for (int i = 0; i < 200 && !server.Requests.Any(m => m.Contains("F2.TXT")); i++) {
+					Thread.Sleep(100);
+				}
+				Assert.Contains(server.Requests, m => m.Contains("F2.TXT"));
+				Assert.Equal(1, server.MaxConcurrent);
+			}
+		}
 	}
 }

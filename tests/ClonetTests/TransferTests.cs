@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -65,6 +66,29 @@ namespace ClonetTests {
 				Assert.Equal(0, (int)good["sentFilesErrorsCount"] + (int)good["receivedFilesErrorsCount"]);
 				Assert.True((long)good["endTime"] >= (long)good["startTime"]);
 				Assert.Equal((long)failed["startTime"], (long)run.Get("api/GetServiceState")["lastTransmission"]["startTime"]);
+			}
+		}
+
+		[Fact]
+		public void ReceiveSkipsForeignPartsAndFilesThatCannotBeStoredAndReadsUnquotedNctsBoundary() {
+			string files = String.Join("\r\n", "--part", "Content-Type: text/plain", "Content-Disposition: attachment; filename=\"NOTE.TXT\"", "", "not a file",
+				"--part", "Content-Type: application/X-Cloport", "Content-Disposition: attachment; filename=\"BUSY.TXT\"", "X-File-Flags: None", "", "YnVzeQ==",
+				"--part", "Content-Type: application/X-Cloport", "Content-Disposition: attachment; filename=\"GOOD.TXT\"", "X-File-Flags: None", "", "Z29vZA==",
+				"--part--", "");
+			string ncts = String.Join("\r\n", "--ncts", "Content-Type: application/X-Cloport", "Content-Disposition: attachment; filename=N1.XML",
+				"X-File-Flags: None", "", "PG5jdHMvPg==", "--ncts--", "");
+			using (ScriptedServer server = new ScriptedServer((script, body) =>
+				script == "cgi-bin/send.cgi" ? new[] { "200", "multipart/mixed; boundary=\"part\"", files } :
+				script == "cgi-bin/ncts_send.cgi" ? new[] { "200", "multipart/mixed; boundary=ncts", ncts } : null))
+			using (ServiceRun run = new ServiceRun(c => c["a"]["port"] = c["b"]["port"] = server.Port.ToString(), "", true)) {
+				// A folder of the same name keeps BUSY.TXT from being stored.
+				Directory.CreateDirectory(Path.Combine(run.Prenos, "in", "data", "BUSY.TXT"));
+				run.Post("api/Transfer");
+				Assert.Equal("good", Text(run, "prenos", "in", "data", "GOOD.TXT"));
+				Assert.Equal("<ncts/>", Text(run, "prenos", "ncts", "In", "N1.XML"));
+				string confirm = server.Requests.Single(m => m.StartsWith("cgi-bin/confirm.cgi"));
+				Assert.Contains("filename=\"GOOD.TXT\"", confirm);
+				Assert.DoesNotContain("BUSY.TXT", confirm);
 			}
 		}
 
