@@ -26,7 +26,9 @@ namespace ZallaDor.ClonetLib
 				makelog = true;
 			}
 			catch
-			{}
+			{
+				makelog = false;
+			}
 		}
 		
 		public static void Delete()
@@ -95,7 +97,7 @@ namespace ZallaDor.ClonetLib
 		
 		public static void Debug(String message)
 		{
-			Debug(message, new object[] { "%s" });
+			Log("DEBUG: " + message);
 		}
 		
 		public static void Debug(String message, params Object[] args)

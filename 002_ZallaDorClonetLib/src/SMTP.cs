@@ -107,12 +107,10 @@ namespace ZallaDor.ClonetLib
 		
 		public static void SetRecipients(ArrayList list)
 		{
-			SMTPResponse response = new SMTPResponse();
-			
 			foreach (String s in list)
 			{
 				SendText(String.Format("RCPT TO:{0}", s), true);
-				WaitForResponse(response);
+				WaitForResponse();
 			}
 		}
 		
@@ -120,7 +118,8 @@ namespace ZallaDor.ClonetLib
 		{
 			try
 			{
-				Connect();
+				if (!Connect())
+					throw new ApplicationException(String.Format("Nelze se připojit k poštovnímu serveru {0}:{1}", ServerAddr, ServerPort));
 				WaitForResponse();
 				Login();
 				
@@ -135,21 +134,17 @@ namespace ZallaDor.ClonetLib
 				WaitForResponse();
 
 				SendText(String.Format("From: {0}", FromAddr), true);
-				SendText(String.Format("To: {0}", to), true);
-				SendText(String.Format("Subject: {0}", subject), true);
+				SendText(String.Format("To: {0}", to is ArrayList ? String.Join(", ", ((ArrayList)to).ToArray()) : to), true);
+				SendText(String.Format("Subject: =?utf-8?B?{0}?=", Convert.ToBase64String(Encoding.UTF8.GetBytes(subject))), true);
 				
 				DateTime now = DateTime.Now;
-				SendText(String.Format("Date: {0:00}.{1:00}.{2:0000} {3:00}:{4:00}:{5:00}",
-					now.Day,
-					now.Month,
-					now.Year,
-					now.Hour,
-					now.Minute,
-					now.Second),
-					true);
+				SendText(String.Format("Date: {0:r}", now.ToUniversalTime()), true);
+				SendText("MIME-Version: 1.0", true);
+				SendText("Content-Type: text/plain; charset=utf-8", true);
+				SendText("Content-Transfer-Encoding: 8bit", true);
 
 				SendText("", true);
-				SendText(text, false);
+				SendText((text.StartsWith(".") ? "." : "") + text.Replace("\n.", "\n.."), false);
 				
 				SendText("\r\n.\r\n", false);
 				
@@ -170,7 +165,8 @@ namespace ZallaDor.ClonetLib
 		{
 			try
 			{
-				Connect();
+				if (!Connect())
+					throw new ApplicationException(String.Format("Nelze se připojit k poštovnímu serveru {0}:{1}", ServerAddr, ServerPort));
 				WaitForResponse();
 				Login();
 				
@@ -185,18 +181,11 @@ namespace ZallaDor.ClonetLib
 				WaitForResponse();
 
 				SendText(String.Format("From: {0}", FromAddr), true);
-				SendText(String.Format("To: {0}", to), true);
-				SendText(String.Format("Subject: {0}", subject), true);
+				SendText(String.Format("To: {0}", to is ArrayList ? String.Join(", ", ((ArrayList)to).ToArray()) : to), true);
+				SendText(String.Format("Subject: =?utf-8?B?{0}?=", Convert.ToBase64String(Encoding.UTF8.GetBytes(subject))), true);
 				
 				DateTime now = DateTime.Now;
-				SendText(String.Format("Date: {0:00}.{1:00}.{2:0000} {3:00}:{4:00}:{5:00}",
-					now.Day,
-					now.Month,
-					now.Year,
-					now.Hour,
-					now.Minute,
-					now.Second),
-					true);
+				SendText(String.Format("Date: {0:r}", now.ToUniversalTime()), true);
 
 				SendText("MIME-Version: 1.0", true);
 				SendText("Content-Type: multipart/mixed;\r\n" + 
@@ -205,18 +194,18 @@ namespace ZallaDor.ClonetLib
 				SendText("This is a multi-part message in MIME format.", true);
 				SendText("", true);
 				SendText("------=_NextPart_000_003F_01C52C77.5B4C13D0", true);
-				SendText("Content-Type: text/plain", true);
+				SendText("Content-Type: text/plain; charset=utf-8", true);
 				SendText("Content-Transfer-Encoding: base64", true);
 				SendText("", true);
 				
-				byte[] buf_text = System.Text.Encoding.Unicode.GetBytes(text);
-				SendText(Convert.ToBase64String(buf_text, 0, buf_text.Length), true);
+				byte[] buf_text = System.Text.Encoding.UTF8.GetBytes(text);
+				SendText(Convert.ToBase64String(buf_text, 0, buf_text.Length, Base64FormattingOptions.InsertLineBreaks), true);
 				SendText("", true);
 				
 				SendText("------=_NextPart_000_003F_01C52C77.5B4C13D0", true);
-				SendText("Content-Type: text/html;\r\n\tname=" + att_name, true);
+				SendText("Content-Type: text/html;\r\n\tname=\"" + att_name + "\"", true);
 				SendText("Content-Transfer-Encoding: base64", true);
-				SendText("Content-Disposition: attachment filename=" + att_name, true);
+				SendText("Content-Disposition: attachment; filename=\"" + att_name + "\"", true);
 				SendText("", true);
 				
 				FileStream file = File.OpenRead(att_filename);
@@ -224,7 +213,7 @@ namespace ZallaDor.ClonetLib
 				file.Read(buf, 0, (int)file.Length);
 				file.Close();
 				file = null;
-				SendText(Convert.ToBase64String(buf, 0, buf.Length), true);
+				SendText(Convert.ToBase64String(buf, 0, buf.Length, Base64FormattingOptions.InsertLineBreaks), true);
 				SendText("", true);
 
 				SendText("------=_NextPart_000_003F_01C52C77.5B4C13D0--", false);
@@ -334,7 +323,7 @@ namespace ZallaDor.ClonetLib
 		{
 			Logger.Log(logLine ? ">" + line : ">********");
 			
-			byte[] buffer = Encoding.ASCII.GetBytes(line);
+			byte[] buffer = Encoding.UTF8.GetBytes(line);
 			
 			m_stream.Write(buffer, 0, buffer.Length);
 			

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -16,7 +18,7 @@ namespace ClonetTests {
 			using (MailServer mail = new MailServer())
 			using (ServiceRun run = new ServiceRun(c => c["a"]["port"] = ServiceRun.FreePort().ToString(),
 				"<mail_start>1</mail_start>\n<mail_profile>127.0.0.1;" + mail.Port + ";clonet@example.com;clonet;0;</mail_profile>\n" +
-				"<mail_send>ops@example.com,-,X,X,X</mail_send>", true)) {
+				"<mail_send>ops@example.com,-,X,X,X</mail_send>\n<mail_send>ops@example.com;,-,X,-,-</mail_send>", true)) {
 				int before = (int)run.Post("api/GetTransmissionsPage", new { PageIndex = 0, ItemsPerPage = 1 })["totalDataCount"];
 				run.Put("prenos/out/data", "A1.TXT", "first");
 				run.Put("prenos/out/data", "A2.TXT", "second");
@@ -45,6 +47,12 @@ namespace ClonetTests {
 				Assert.Equal(new[] { "WARNING.@@@" }, Directory.GetFiles(Path.Combine(run.Store, "from_van")).Select(Path.GetFileName));
 				Assert.Equal(new[] { "MSG", "Prijate soubory.txt", "Upozorneni.txt" }, mail.Messages()
 					.Select(m => new[] { "Prijate soubory.txt", "Upozorneni.txt", "MSG" }.First(m.Contains)).OrderBy(m => m));
+				// Czech subject and text arrive whole; the server refuses the empty second address of "ops@example.com;".
+				string notice = mail.Messages().Single(m => m.Contains("Prijate soubory.txt"));
+				Assert.Contains("Subject: =?utf-8?B?" + Convert.ToBase64String(Encoding.UTF8.GetBytes("CloNet: Zpráva o přijetí souborů")) + "?=", notice);
+				string text = Regex.Match(notice, "charset=utf-8\r?\nContent-Transfer-Encoding: base64\r?\n\r?\n([A-Za-z0-9+/=\r\n]+)").Groups[1].Value;
+				Assert.Contains("Byl(y) přijat(y) soubor(y) ze serveru.", Encoding.UTF8.GetString(Convert.FromBase64String(text)));
+				Assert.DoesNotContain("na ops@example.com;", run.MonthlyLog());
 
 				// The received CP_CLI.IN3 is the server configuration now, and the server refuses its password.
 				run.Put("prenos/out/data", "A3.TXT", "third");
