@@ -926,6 +926,7 @@ namespace ZallaDor.ClonetLib
 	        m_RASPhone		= aIn.m_RASPhone;
 	        m_RASEmergencyPhone	= aIn.m_RASEmergencyPhone;
 	        m_RASEnableEmergency = aIn.m_RASEnableEmergency;
+	        m_RASOverwrite	= aIn.m_RASOverwrite;
 	        m_InetUser		= aIn.m_InetUser;
 	        m_InetPassword	= aIn.m_InetPassword;
 	        m_InetPhone		= aIn.m_InetPhone;
@@ -945,6 +946,9 @@ namespace ZallaDor.ClonetLib
 	        m_ProxyPort		= aIn.m_ProxyPort;
 	        m_ProxyName		= aIn.m_ProxyName;
 	        m_ProxyPassword	= aIn.m_ProxyPassword;
+	        m_SendAfterStart	= aIn.m_SendAfterStart;
+	        m_PreConnectPath	= aIn.m_PreConnectPath;
+	        m_PostConnectPath	= aIn.m_PostConnectPath;
 
 	        m_CuDirMap.Copy(aIn.m_CuDirMap);
 	        m_BiDirMap.Copy(aIn.m_BiDirMap);
