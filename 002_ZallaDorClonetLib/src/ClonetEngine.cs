@@ -1076,10 +1076,6 @@ namespace ZallaDor.ClonetLib
             byte[] buffer;
 
             len = aData.Length;
-            if (len == 0 && (m_ConfigData.m_HTTPS.Base64 == "1" || forcebase64 == 1))
-            {
-                return 0;
-            }
 
             if (m_ConfigData.m_HTTPS.Base64 == "1")
             {
@@ -1092,6 +1088,10 @@ namespace ZallaDor.ClonetLib
             if (forcebase64 == 1)
             {
                 Base64 = 1;
+            }
+            if (len == 0 && Base64 == 1)
+            {
+                return 0;
             }
 
             if (Base64 == 1)
