@@ -36,7 +36,7 @@ namespace ClonetTests {
 			Store = Path.Combine(Root, "store");
 			Prenos = Path.Combine(Root, "prenos");
 			string configuration = new DirectoryInfo(TestsDir).Parent.Name;
-			CopyDirectory(Path.Combine(RepoDir, "003_ZallaDorClonetService", "bin", configuration, "net48"), Bin);
+			CopyDirectory(Path.Combine(RepoDir, "ZallaDor.ClonetService", "bin", configuration, "net48"), Bin);
 			Directory.CreateDirectory(Store);
 			foreach (string f in new[] { "ClonetSettings.json", "cp_cli.in3", "cloport.ini", "send.log", "receive.log" }) {
 				File.Delete(Path.Combine(Bin, f));
