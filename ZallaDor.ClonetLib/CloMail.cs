@@ -45,7 +45,7 @@ namespace ZallaDor.ClonetLib {
 
 			string message1 = datetime + m_engine.m_Summary.m_Error;
 			string message2 = datetime +
-				"Byl(y) odesl\xE1n(y) soubor(y) na server. Jejich jména naleznete v přiloze této zprávy.";
+				"Byl(y) odeslán(y) soubor(y) na server. Jejich jména naleznete v přiloze této zprávy.";
 			string message3 = datetime +
 				"Byl(y) přijat(y) soubor(y) ze serveru. Jejich jména naleznete v příloze této zprávy.";
 			string message4 = datetime +
@@ -62,7 +62,7 @@ namespace ZallaDor.ClonetLib {
 				if (m_engine.m_Summary.m_ErrorValid != 0 && mi.m_OnError) {
 					subject = "CloNet: Zpráva o chybě";
 					SMTP.SendMessage(mi.m_Address, subject, message1);
-					message = "Odesl\xE1na zpráva o chybě na ";
+					message = "Odeslána zpráva o chybě na ";
 					message += mi.m_Address;
 					m_engine.SendMsgToLog(message);
 				}
@@ -72,8 +72,7 @@ namespace ZallaDor.ClonetLib {
 					string attach = m_engine.m_ConfigData.m_DefaultPath;
 					attach += "send.log";
 					SMTP.SendMessageAndAttachment(mi.m_Address, subject, message2, "Odeslane soubory.txt", attach);
-					subject = "Odesl\xE1na zpráva o odeslání souborů na ";
-					message = subject;
+					message = "Odeslána zpráva o odeslání souborů na ";
 					message += mi.m_Address;
 					m_engine.SendMsgToLog(message);
 				}
@@ -83,8 +82,7 @@ namespace ZallaDor.ClonetLib {
 					string attach = m_engine.m_ConfigData.m_DefaultPath;
 					attach += "receive.log";
 					SMTP.SendMessageAndAttachment(mi.m_Address, subject, message3, "Prijate soubory.txt", attach);
-					subject = "Odeslána zpráva o přijetí souboru na ";
-					message = subject;
+					message = "Odeslána zpráva o přijetí souboru na ";
 					message += mi.m_Address;
 					m_engine.SendMsgToLog(message);
 				}
@@ -140,7 +138,7 @@ namespace ZallaDor.ClonetLib {
 			// Cleared after every recipient has been served, so received messages are not mailed
 			// again on the next run.
 			m_engine.m_Summary.m_ReceivedMessages.Clear();
-			m_engine.SendMsgToLog("Odpojen\xED od poštovního klienta");
+			m_engine.SendMsgToLog("Odpojení od poštovního klienta");
 			return 0;
 		}
 
