@@ -25,9 +25,6 @@ namespace ZallaDor.ClonetLib
         private DateTime m_NextBiTime;
         private int m_LastSendFiles;
         private int m_FoundFileSize;
-        private bool m_LastStat;
-        private String m_CommErrorText;
-        private String m_FTPPath;
         private int m_FilesToSend;
         private String m_SourceFile;
         private String m_TargetFile;
@@ -40,7 +37,6 @@ namespace ZallaDor.ClonetLib
         private String m_ActualFileName;
         private ArrayList m_FilesForConfirm;
         private bool m_CanceledByWorkTime;
-        private bool m_UseServerA;
         private ScriptType m_ScriptType;
         private System.Threading.Timer m_timer1;
         private System.Threading.Timer m_timer2;
@@ -567,7 +563,7 @@ namespace ZallaDor.ClonetLib
             {
                 int ActiveType; //AutoTime=1, BiTime=2
                 DateTime actTime, nowTime;
-                TimeSpan nextTs, actTs;
+                TimeSpan nextTs;
 
                 ActiveType = 1;
                 nextTs = new TimeSpan(0, 0, 0, 0);
@@ -907,7 +903,6 @@ namespace ZallaDor.ClonetLib
         /// </summary>
         private int OpenReceivedFile(String aFileName)
         {
-            int len;
             String ext;
 
             aFileName = aFileName.ToUpper();
@@ -1291,7 +1286,7 @@ namespace ZallaDor.ClonetLib
         // Decode Multipart/Mixed received data, Save them to file 
         private int ProcessReceivedData(HttpWebResponse resp, Stream strm, String boundarystr, String endstr, String aReceivePath)
         {
-            String strt, filename, msg;
+            String strt, filename;
             int STAT = -1;
             bool fileIsOpen = false;
             bool done = false;
@@ -1481,7 +1476,7 @@ namespace ZallaDor.ClonetLib
         {
             HttpWebRequest webReq;
             HttpWebResponse webResp = null;
-            int Status = 0, i, lght;
+            int Status = 0, i;
             String str;
             Stream strm;
             Byte[] bdata;
@@ -1596,15 +1591,15 @@ namespace ZallaDor.ClonetLib
             HttpWebRequest webReq;
             HttpWebResponse webResp = null;
             FileStream fileRead = null;
-            int Status=0, Base64;
+            int Base64;
             
-            int size, pos, toRead, read, len;
+            int size, pos, toRead, read;
             int StatusCode;
 
             String rfilename = aTargetFile;         // Remote (server's side) file name
             String rpath = aTargetPath;
 
-            String str, attachmentHeader;
+            String attachmentHeader;
             Byte[] bdata=null;
 
             // rpath is used only when aTargetPath is not empty.
@@ -1780,12 +1775,11 @@ namespace ZallaDor.ClonetLib
             String aReceivePath)    // User's selective scanning from this path
         {
             String strt, boundary, boundarystr, endstr;
-            byte[] data = new byte[1024];
             ASCIIEncoding ascii = new ASCIIEncoding();
             HttpWebRequest webReq;
             HttpWebResponse webResp;
             Stream strm = null, strm1;
-            int size, StatusCode = 0;
+            int StatusCode = 0;
 
             webReq = null;
 
@@ -1966,9 +1960,6 @@ namespace ZallaDor.ClonetLib
         /// </summary>
         private string FindFirstLocalFile(string aPath, string aMask)
         {
-            String fullpath;
-
-            fullpath = aPath + aMask;      
             m_findfiles = Directory.GetFiles(aPath, aMask);
             m_actualfindfile = 1;
 

@@ -310,7 +310,7 @@ namespace ZallaDor.ClonetLib
 		        WriteTag("pre_run_prg",m_PreConnectPath);
 		        WriteTag("post_run_prg",m_PostConnectPath);
 	        }
-	        catch(Exception  aException)
+	        catch(Exception)
 	        {
 		        return false;
 	        }
@@ -1070,7 +1070,7 @@ namespace ZallaDor.ClonetLib
 			        tag = line.Substring(st,stt-st+1);
 			        data = line.Substring(et,ett-et+1);
 		        }
-		        catch(Exception  Ee)
+		        catch(Exception)
 		        {
 			        // A substring range error resets errline to -1, so callers cannot tell which
 			        // line failed.
@@ -1109,7 +1109,7 @@ namespace ZallaDor.ClonetLib
 	        {
 		        myFile = File.OpenText(m_IniFilePathAndName);
 	        }
-    	    catch(Exception  aException)
+    	    catch(Exception)
             {
     	        //Pokusa se ocitati defaultne vrednosti
 	            InitToDefault();
@@ -1125,7 +1125,7 @@ namespace ZallaDor.ClonetLib
 	        {
 		        retcode = ParseFile(myFile,out errline,1);
 	        }
-	        catch(Exception  aException)
+	        catch(Exception)
 	        {
 		        //Pokusa se ocitati defaultne vrednosti
 		        InitToDefault();
@@ -1159,14 +1159,14 @@ namespace ZallaDor.ClonetLib
 		        filestr = m_DefaultPath + "cp_cli.in3";
 		        CFile.Load(filestr);
 	        }
-	        catch(Exception ae3)
+	        catch(Exception)
 	        {
 		        try
 		        {
 			        filestr = m_DefaultPath + "cp_cli.in2";
 			        CFile.Load(filestr);
 		        }
-		        catch(Exception ae4)
+		        catch(Exception)
 		        {
 			        return false;
 		        }
