@@ -17,7 +17,7 @@ namespace ZallaDor.ClonetService.WebApi
 {
     public class ClonetController : ApiController
     {
-        private readonly string ApplicationFilePath = AppDomain.CurrentDomain.BaseDirectory;
+        private readonly string ApplicationDirectory = AppDomain.CurrentDomain.BaseDirectory;
 
         /// <summary>
         /// Hlavní stránka
@@ -25,7 +25,7 @@ namespace ZallaDor.ClonetService.WebApi
         [HttpGet]
         public HttpResponseMessage Index()
         {
-            string fileText = File.ReadAllText(Path.Combine(ApplicationFilePath, "WebApi/views/Index.html").Replace("/", "\\"));
+            string fileText = File.ReadAllText(Path.Combine(ApplicationDirectory, "WebApi/views/Index.html").Replace("/", "\\"));
 
             HttpResponseMessage responseMessage = new HttpResponseMessage(HttpStatusCode.OK);
             responseMessage.Content = new StringContent(fileText, System.Text.Encoding.UTF8, "text/html");
@@ -52,7 +52,7 @@ namespace ZallaDor.ClonetService.WebApi
         private HttpResponseMessage GetResource(string resourcePath)
         {
 
-            string webApiPath = Path.GetFullPath(Path.Combine(ApplicationFilePath, "WebApi"));
+            string webApiPath = Path.GetFullPath(Path.Combine(ApplicationDirectory, "WebApi"));
             string fullResourcePath = Path.GetFullPath(Path.Combine(webApiPath, resourcePath.Replace("\\", "/")));
 
             HttpResponseMessage responseMessage = new HttpResponseMessage(HttpStatusCode.NotFound);
@@ -197,9 +197,9 @@ namespace ZallaDor.ClonetService.WebApi
 
             var jsonSettings = new JsonSerializerSettings();
             jsonSettings.ContractResolver = new CamelCasePropertyNamesContractResolver();
-            string serviceStateString = JsonConvert.SerializeObject(serviceConfig, typeof(SettingsData), jsonSettings);
+            string settingsString = JsonConvert.SerializeObject(serviceConfig, typeof(SettingsData), jsonSettings);
 
-            return Ok(serviceStateString);
+            return Ok(settingsString);
         }
 
         /// <summary>
